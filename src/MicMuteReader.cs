@@ -601,7 +601,7 @@ internal static class Hosts
         var host = Of("https://" + trimmed);
         // The round trip rejects text that Uri rewrites, such as a port, path or IDN form, so only
         // a plain host survives; a trailing dot is ignored on both sides.
-        return host != null && host == trimmed.ToLowerInvariant().Trim('.') ? host : null;
+        return host != null && host.TrimEnd('.') == trimmed.ToLowerInvariant().Trim('.') ? host : null;
     }
 }
 

@@ -97,7 +97,8 @@ internal static class Msaa
         if (count <= 0) return;
         var children = new object[count];
         int obtained;
-        if (AccessibleChildren(node, 0, count, children, out obtained) != 0) return;
+        // S_FALSE (1) means fewer children came back than asked; those that did are still walked.
+        if (AccessibleChildren(node, 0, count, children, out obtained) < 0) return;
         bool pagesOnly = app != null && app.OnlyPages;
         // A document starts its own chain, so page elements list only ancestors inside the page.
         List<string> walked = path != null && document ? new List<string>() : path;

@@ -186,7 +186,9 @@ internal static class Uia
 
     static bool HasRequiredScopeChild(AutomationElement element, SpeakerNodeSpec required)
     {
-        foreach (object raw in element.FindAll(TreeScope.Children, RolesCondition(required.Roles)))
+        Condition roles = RolesCondition(required.Roles);
+        if (roles == null) return false;
+        foreach (object raw in element.FindAll(TreeScope.Children, roles))
         {
             AutomationElement child = (AutomationElement)raw;
             AutomationElement.AutomationElementInformation node = child.Cached;

@@ -70,7 +70,9 @@ public class JobTests
         using (var run = new Run(app.Desktop, "--once"))
         {
             run.Send("{\"cmd\":\"speaker-rules\",\"rules\":[{\"name\":\"talk\",\"exes\":[\"" + app.Exe + "\"]," +
-                     "\"sources\":[{\"id\":\"tile\",\"roles\":[\"ListItem\"],\"classTokens\":[\"speaking\"],\"depth\":1,\"nodes\":5}]}]}");
+                     "\"sources\":[{\"id\":\"tile\",\"roles\":[\"ListItem\"],\"classTokens\":[\"speaking\"],\"depth\":1,\"nodes\":5}," +
+                     // A scope requirement whose roles name no known control type matches nothing.
+                     "{\"id\":\"panel\",\"roles\":[\"ListItem\"],\"within\":{\"roles\":[\"List\"],\"requires\":{\"roles\":[\"Gauge\"]}}}]}]}");
             Assert.Equal(0, run.Close());
             Assert.Equal("{\"exe\":\"" + app.Exe + "\",\"speakers\":[{\"rule\":\"talk\",\"source\":\"tile\",\"min\":true,\"nodes\":[" +
                          "{\"d\":0,\"role\":\"ListItem\",\"title\":\"Anna\",\"cls\":\"tile speaking\"}," +
