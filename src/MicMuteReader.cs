@@ -178,7 +178,7 @@ internal sealed class AppSpec
     public static List<AppSpec> FromRules(List<RuleSpec> rules, List<SpeakerRuleSpec> speakerRules)
     {
         var byExe = new Dictionary<string, AppSpec>(StringComparer.OrdinalIgnoreCase);
-        var widestOpen = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+        var unrestricted = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
         // Speaker rules are merged first, so an exe with only speaker rules still gets an AppSpec
         // with Mic false and no sources.
         foreach (var speaker in speakerRules)
@@ -210,7 +210,7 @@ internal sealed class AppSpec
                 if (rule.Sources.Exists(source => source.AnchorTexts.Count > 0)) app.Anchored = true;
                 if (rule.Hosts == null)
                 {
-                    widestOpen.Add(exe);
+                    unrestricted.Add(exe);
                 }
                 else
                 {
@@ -220,7 +220,7 @@ internal sealed class AppSpec
             }
         }
         foreach (var app in byExe.Values)
-            app.OnlyPages = app.ReportsHosts && !widestOpen.Contains(app.Exe);
+            app.OnlyPages = app.ReportsHosts && !unrestricted.Contains(app.Exe);
         return new List<AppSpec>(byExe.Values);
     }
 
@@ -304,18 +304,18 @@ internal sealed class RuleSpec
         if (sources == null) return null;
         foreach (var item in sources)
         {
-            var raw2 = item as Dictionary<string, object>;
+            var rawSource = item as Dictionary<string, object>;
             // Only window-area sources are read; others are skipped silently.
-            if (raw2 == null || !"window".Equals(Get(raw2, "area"))) continue;
+            if (rawSource == null || !"window".Equals(Get(rawSource, "area"))) continue;
             var source = new SourceSpec();
-            var roles = Get(raw2, "roles");
+            var roles = Get(rawSource, "roles");
             if (roles != null) source.Roles = new HashSet<string>(Strings(roles), StringComparer.Ordinal);
-            foreach (var text in Strings(Get(raw2, "identifiers")))
+            foreach (var text in Strings(Get(rawSource, "identifiers")))
                 source.Identifiers.Add(text);
-            source.IdentifierSuffixes.AddRange(Strings(Get(raw2, "identifierSuffixes")));
-            source.TextPrefix = true.Equals(Get(raw2, "textPrefix"));
-            var texts = Strings(Get(raw2, "texts"));
-            var state = Get(raw2, "state") as Dictionary<string, object>;
+            source.IdentifierSuffixes.AddRange(Strings(Get(rawSource, "identifierSuffixes")));
+            source.TextPrefix = true.Equals(Get(rawSource, "textPrefix"));
+            var texts = Strings(Get(rawSource, "texts"));
+            var state = Get(rawSource, "state") as Dictionary<string, object>;
             // State texts are merged into the matching texts only when the state comes from text,
             // so both muted and unmuted labels select candidates.
             if (state != null && "text".Equals(Get(state, "from")))
@@ -328,7 +328,7 @@ internal sealed class RuleSpec
                 if (source.TextPrefix) source.Prefixes.Add(UiText.Normalize(text));
                 else source.Texts.Add(UiText.Normalize(text));
             }
-            var anchor = Get(raw2, "anchor") as Dictionary<string, object>;
+            var anchor = Get(rawSource, "anchor") as Dictionary<string, object>;
             if (anchor != null)
                 foreach (var text in Strings(Get(anchor, "texts")))
                     source.AnchorTexts.Add(UiText.Normalize(text));
