@@ -1,10 +1,9 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
-using System.Runtime.InteropServices;
 using System.Text;
 using Accessibility;
-using UiaClient = System.Windows.Automation.AutomationElement;
+using System.Windows.Automation;
 
 // Программа живёт, пока жива её stdin-труба: Smelter завершается — EOF или закрытый канал, и читатель
 // выходит сам, останавливая все обходчики. Читает правила команд из stdin: {"cmd":"mic-mute-rules",
@@ -22,7 +21,7 @@ internal static class Program
 
     // CP866 Windows-консоли рвал кириллицу: хэндл Smelter принадлежит консоли, байты
     // идут через неё — UTF-8 явно.
-    private static System.IO.TextWriter Out;
+    private static TextWriter Out;
 
     private static int Main(string[] args)
     {
@@ -607,7 +606,7 @@ internal static class Hosts
 
 internal sealed class Candidate
 {
-    public UiaClient Element;
+    public AutomationElement Element;
     public string Host;
     public string Ancestors;
 }
@@ -634,7 +633,7 @@ internal sealed class WalkResult
 internal sealed class SpeakerHit
 {
     public SpeakerSourceSpec Source;
-    public UiaClient Element;
+    public AutomationElement Element;
     public string Host;
     public string Ancestors;
     public IntPtr Window;
