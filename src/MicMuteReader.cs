@@ -573,9 +573,8 @@ internal static class Hosts
         if (pattern.StartsWith("*.", StringComparison.Ordinal))
         {
             var suffix = pattern.Substring(1);
-            // The length check keeps "*.example.com" from matching "example.com"? No: suffix keeps
-            // the leading dot, so "example.com" already fails EndsWith; the check rejects a host
-            // that is only ".example.com", which TrimEnd cannot remove.
+            // The suffix keeps the leading dot, so "example.com" already fails EndsWith; the length
+            // check rejects a host that is only ".example.com", which TrimEnd cannot remove.
             return normal.EndsWith(suffix, StringComparison.Ordinal) && normal.Length > suffix.Length;
         }
         return normal == pattern;
