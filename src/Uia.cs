@@ -138,7 +138,7 @@ internal static class Uia
             // condition and must not become a microphone candidate. seen.Add is last so an element
             // is marked only once it really matches.
             if (mic != null && CandidateRoles.Contains(role) &&
-                mic.IsCandidate(role,  cached.AutomationId, cached.Name, cached.HelpText) && seen.Add(RuntimeIdOf(current)))
+                mic.IsCandidate(role, cached.AutomationId, cached.Name, cached.HelpText) && seen.Add(RuntimeIdOf(current)))
                 found.Add(new Candidate { Element = current, Host = host });
             if (speaker != null) MatchSpeaker(current, role, speaker, host, hits, hitSeen);
         }
@@ -188,9 +188,8 @@ internal static class Uia
     {
         Condition roles = RolesCondition(required.Roles);
         if (roles == null) return false;
-        foreach (object raw in element.FindAll(TreeScope.Children, roles))
+        foreach (AutomationElement child in element.FindAll(TreeScope.Children, roles))
         {
-            AutomationElement child = (AutomationElement)raw;
             AutomationElement.AutomationElementInformation node = child.Cached;
             if (required.Matches(RoleOf(node.ControlType), node.ClassName, node.AutomationId, node.Name, node.HelpText))
                 return true;
