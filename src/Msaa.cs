@@ -169,7 +169,7 @@ internal static class Msaa
     }
 
     // host is non-null only for an element inside an Electron page (see Msaa.Collect).
-    // roleId is already computed by the caller; -2 means "read it here" (element-list path).
+    // role is already computed by the caller; RoleNotRead means "read it here" (element-list path).
     static void Visit(IAccessible node, int childId, int role, AppSpec app, List<string> elements, string host, List<MsaaCandidate> found, List<string> path)
     {
         // The name is read even with no app; in a nudge that read is the whole point of the visit.
@@ -221,18 +221,18 @@ internal static class Msaa
             try { state = (Convert.ToInt32(node.get_accState(childId), CultureInfo.InvariantCulture) & STATE_CHECKED) != 0 ? 1 : 0; }
             catch (Exception) { }
         }
-        double? x = null, y = null;
+        double? boxWidth = null, boxHeight = null;
         try
         {
             int left, top, width, height;
             node.accLocation(out left, out top, out width, out height, childId);
             // Only the size is recorded; the screen position is discarded, matching the UIA
             // record's width and height.
-            x = width;
-            y = height;
+            boxWidth = width;
+            boxHeight = height;
         }
         catch (Exception) { }
-        return Element.WithAncestors(Element.Json(roleName, name, description, null, state, x, y, host), ancestors);
+        return Element.WithAncestors(Element.Json(roleName, name, description, null, state, boxWidth, boxHeight, host), ancestors);
     }
 
     static string Read(Func<string> read)
